@@ -2,8 +2,8 @@ namespace Collabo
 {
     public class PacketBuffer
     {
-        private readonly byte[] m_buffer = new byte[PacketHeader.MaxPayload];
-        public const int Capacity = PacketHeader.MaxPayload;
+        private readonly byte[] m_buffer = new byte[PacketHeader.MaxTotalSize];
+        public const int Capacity = PacketHeader.MaxTotalSize;
         public int Count { get; set; }
         public byte[] Data => m_buffer;
 
