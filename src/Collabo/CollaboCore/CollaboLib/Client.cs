@@ -86,7 +86,7 @@ namespace Collabo
                 //Read the payload and get the packet type
                 int payloadSize = PacketHeader.GetPayloadSize(m_packetBuffer.Data);
 
-                do
+                while (m_packetBuffer.Count != payloadSize + PacketHeader.Size)
                 {
                     int current = m_packetBuffer.Count;
                     int resRead = m_stream.Read(m_packetBuffer.Data, current, payloadSize + PacketHeader.Size - m_packetBuffer.Count);
@@ -96,7 +96,7 @@ namespace Collabo
                         return false;
                     }
                     m_packetBuffer.Count += resRead;
-                } while (m_packetBuffer.Count != payloadSize + PacketHeader.Size);
+                }
 
                 m_core.ReceivedPacket(m_packetBuffer.Data, m_packetBuffer.Count, this);
                 m_packetBuffer.Count = 0; //Keep the buffer for the next read
