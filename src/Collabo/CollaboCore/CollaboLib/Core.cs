@@ -65,16 +65,21 @@ namespace Collabo
 
                     if (m_packetCount > 0 && client.Type != ClientType.Hook)
                     {
-                        Thread catchupThread = new Thread(() => DataSyncThread(client));
-                        m_threadCatchup.Add(catchupThread);
-                        catchupThread.Name = "Data sync thread for client:" + m_currentClientId.ToString();
-                        catchupThread.Start();
-                        Console.WriteLine("Late client detected, catching up from disk cache.");
+                        StartCatchup(client);
                     }
                     
                     m_currentClientId++;
                 }
             }
+        }
+
+        private void StartCatchup(Client client)
+        {
+            Thread catchupThread = new Thread(() => DataSyncThread(client));
+            m_threadCatchup.Add(catchupThread);
+            catchupThread.Name = "Data sync thread for client:" + client.ID.ToString();
+            catchupThread.Start();
+            Console.WriteLine("Late client detected, catching up from disk cache.");
         }
 
         private void DataSyncThread(Client c)
@@ -196,6 +201,11 @@ namespace Collabo
                     // Advertise ourselves as a Router
                     client.SendClientType(ClientType.Router, "Router");
 
+                    //The other core catches up on our cached packets as any late client
+                    if (m_packetCount > 0)
+                    {
+                        StartCatchup(client);
+                    }
                 }
                 return true;
 
