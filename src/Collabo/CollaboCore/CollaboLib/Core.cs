@@ -139,6 +139,7 @@ namespace Collabo
             m_statsTimer.Elapsed += OnTimedEvent;
             m_statsTimer.AutoReset = true;
             m_statsTimer.Enabled = true;
+            m_consoleStatsLine = Console.CursorTop; //Stats are drawn below what is printed so far
 
             if (udpPinger)
             {
@@ -394,6 +395,24 @@ namespace Collabo
         }
         private void PrintStats()
         {
+            List<Stats> stats = ReturnClientStatsList();
+            //The cursor can only be read and moved in a terminal
+            bool inPlace = !Console.IsOutputRedirected && !Console.IsInputRedirected;
+
+            //Redraw over the last block unless other messages were printed since
+            if (inPlace && Console.CursorTop == m_consoleStatsLine + stats.Count)
+                Console.SetCursorPosition(0, m_consoleStatsLine);
+
+            foreach (var s in stats)
+            {
+                if (inPlace)
+                    ClearCurrentConsoleLine();
+                Console.WriteLine(String.Format("Client {0} {1} ({2}): send {3}, receive {4}, total {5} bytes",
+                    s.Id, s.ClientName, s.Type, NetStats.GetRate(s.BandWidthSend), NetStats.GetRate(s.BandWidthReceived), s.TotalBytesTransfered));
+            }
+
+            if (inPlace)
+                m_consoleStatsLine = Console.CursorTop - stats.Count;
         }
 
         public List<Stats> ReturnClientStatsList()
