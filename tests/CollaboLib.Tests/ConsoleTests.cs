@@ -17,7 +17,7 @@ namespace Collabo.Tests
         public ConsoleTests()
         {
             Console.SetOut(m_output);
-            m_other.Start(m_otherPort, false, Path.Combine(Path.GetTempPath(), "collabo-tests-" + Guid.NewGuid(), "session.bin"));
+            m_other.Start(m_otherPort, false, Path.Combine(Path.GetTempPath(), "collabo-tests-" + Guid.NewGuid() + ".bin"));
         }
 
         private string Output()

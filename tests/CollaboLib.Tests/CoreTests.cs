@@ -44,6 +44,7 @@ namespace Collabo.Tests
         {
             m_peers.ForEach(p => p.Dispose());
             m_cores.ForEach(c => c.Stop());
+            Directory.Delete(m_folder, true);
         }
 
         [Fact]
