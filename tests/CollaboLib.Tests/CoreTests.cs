@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -145,6 +146,27 @@ namespace Collabo.Tests
             Assert.Empty(ReadSession(sessionPath));
             var late = Connect(core, port, ClientType.MoreViz, "late");
             Assert.True(late.ReceivesNothing());
+        }
+
+        [Fact]
+        public void NewSessionWaitsForASlowCatchupAndStillReachesAClientThatConnectsMeanwhile()
+        {
+            var core = StartCore(out int port, out string sessionPath);
+            var hook = Connect(core, port, ClientType.Hook, "hook");
+            hook.Send(Peer.Packet((PacketType)1, false, PacketHeader.MaxPayload));
+            Peer.WaitFor(() => new FileInfo(sessionPath).Length == PacketHeader.Size + PacketHeader.MaxPayload);
+            var slow = Connect(core, port, ClientType.MoreViz, "slow");
+            slow.Receive(PacketHeader.Size); //Its catch-up has begun, and blocks as it reads no more
+
+            byte[] system = Peer.Packet(PacketType.System, true, SystemPacketHeader.Size);
+            SystemPacketHeader.SetNewSession(system, 1);
+            hook.Send(system);
+            Thread.Sleep(500); //The new session now waits for the slow catch-up to end
+            var late = Connect(core, port, ClientType.MoreViz, "late");
+            Thread.Sleep(500); //Its own catch-up starts while the stop is on
+            slow.Dispose();
+
+            Assert.Equal(system, late.Receive(system.Length));
         }
 
         [Fact]

@@ -219,7 +219,13 @@ namespace Collabo
             lock (m_threadCatchupLock)
             {
                 m_stopCatching = true;
-                foreach (var t in m_threadCatchup)
+                List<Thread> threads;
+                lock (m_objectLock) //StartCatchup adds threads under this lock; don't hold it while joining them
+                {
+                    threads = new List<Thread>(m_threadCatchup);
+                    m_threadCatchup.Clear();
+                }
+                foreach (var t in threads)
                 {
                     try
                     {
@@ -228,7 +234,6 @@ namespace Collabo
                     catch (Exception) { } //Ignore threads that are already closed
                 }
                 m_stopCatching = false;
-                m_threadCatchup.Clear();
             }
         }
 
