@@ -22,7 +22,7 @@ namespace Collabo
         private readonly List<NiAddress> m_niList = null;
         private readonly int m_tcpPort;
 
-        private void ReceieveThread()
+        private void ReceiveThread()
         {
             while (true)
             {
@@ -32,15 +32,15 @@ namespace Collabo
                     byte[] data = m_udpClient.Receive(ref ep);
                     try
                     {
-                        string recieivedText = Encoding.ASCII.GetString(data);
-                        if (recieivedText == talsalioCollaboPing)
+                        string receivedText = Encoding.ASCII.GetString(data);
+                        if (receivedText == talsalioCollaboPing)
                         {
                             SendReply(ep);
                         }
                     }
                     catch (Exception)
                     {
-                        //Ignore network errors. It will throw exceptions when it can't bytelocate the buffer size,
+                        //Ignore network errors. It will throw exceptions when it can't allocate the buffer size,
                         //this happens when its not from another talsalioCollabo Core
                         continue;
                     }
@@ -63,7 +63,7 @@ namespace Collabo
                 {
                     string reply = ni.IP.ToString() + ":" + m_tcpPort.ToString();
                     //Send reply back to originator on all network interfaces
-                    //When there are multiple cores on one computer, level behavior is machine-specific
+                    //When there are multiple cores on one computer, the behavior is machine-specific
                     Byte[] sendBytes = Encoding.ASCII.GetBytes(reply);
                             
                     try
@@ -94,7 +94,7 @@ namespace Collabo
             m_udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             m_udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
             m_udpClient.Client.Bind(ep);
-            m_receiveThread = new Thread(ReceieveThread);
+            m_receiveThread = new Thread(ReceiveThread);
             m_receiveThread.Name = "UDP receive thread";
             m_receiveThread.Start();
         }
@@ -146,7 +146,7 @@ namespace Collabo
             {
                 string reply = ni.IP.ToString() + ":" + m_tcpPort.ToString();
                 //Send reply back to originator on all network interfaces
-                //When there are multiple cores on one computer, level behavior is machine-specific
+                //When there are multiple cores on one computer, the behavior is machine-specific
                 Byte[] sendBytes = Encoding.ASCII.GetBytes(reply);
 
                 try
@@ -188,20 +188,20 @@ namespace Collabo
             BroadcastAddress = new IPAddress(broadcastAddress);
         }
 
-        public static System.Net.IPAddress GetNetworkAddress(System.Net.IPAddress address, System.Net.IPAddress subnetMask)
+        public static IPAddress GetNetworkAddress(IPAddress address, IPAddress subnetMask)
         {
-            byte[] ipAdressBytes = address.GetAddressBytes();
+            byte[] ipAddressBytes = address.GetAddressBytes();
             byte[] subnetMaskBytes = subnetMask.GetAddressBytes();
 
-            if (ipAdressBytes.Length != subnetMaskBytes.Length)
+            if (ipAddressBytes.Length != subnetMaskBytes.Length)
                 throw new System.ArgumentException("Lengths of IP address and subnet mask do not match.");
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            byte[] networkAddress = new byte[ipAddressBytes.Length];
+            for (int i = 0; i < networkAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                networkAddress[i] = (byte)(ipAddressBytes[i] & (subnetMaskBytes[i]));
             }
-            return new System.Net.IPAddress(broadcastAddress);
+            return new IPAddress(networkAddress);
         }
 
         public bool SameSubnet(IPAddress ip)
