@@ -10,15 +10,15 @@ namespace Collabo
     public static class ClientTypePacket
     {
         private const int NameLength = 32;
-        public const int Size = 32 + 4; //1 int32 + char[32] (UTF8)
+        public const int Size = NameLength + 4; //1 int32 + char[32] (UTF8)
         public static ClientType GetClientType(byte[] data)
         {
-            return (ClientType)BitConverter.ToInt32(data, 12);
+            return (ClientType)BitConverter.ToInt32(data, PacketHeader.Size);
         }
         public static void SetClientType(byte[] data, ClientType p)
         {
             int ptype = (int)p;
-            BitConverter.TryWriteBytes(new Span<byte>(data, 12, 4), ptype);
+            BitConverter.TryWriteBytes(new Span<byte>(data, PacketHeader.Size, 4), ptype);
         }
 
         public static string GetClientName(byte[] data)

@@ -84,7 +84,7 @@ namespace Collabo
 
         private void DataSyncThread(Client c)
         {
-            byte[] data = new byte[33554444]; //Keep it pre-allocated since we don't need to retain it
+            byte[] data = new byte[PacketHeader.MaxTotalSize]; //Keep it pre-allocated since we don't need to retain it
 
             using (var reader = m_fileBuffer.GetReader())
             {

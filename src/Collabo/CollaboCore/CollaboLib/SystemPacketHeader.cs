@@ -10,7 +10,7 @@ namespace Collabo
             byte[] guidData = new byte[16];
             for (int i = 0; i < 16; ++i)
             {
-                guidData[i] = data[i + 12];
+                guidData[i] = data[i + PacketHeader.Size];
             }
             return new Guid(guidData);
         }
