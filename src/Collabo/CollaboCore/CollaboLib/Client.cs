@@ -88,8 +88,7 @@ namespace Collabo
 
                 while (m_packetBuffer.Count != payloadSize + PacketHeader.Size)
                 {
-                    int current = m_packetBuffer.Count;
-                    int resRead = m_stream.Read(m_packetBuffer.Data, current, payloadSize + PacketHeader.Size - m_packetBuffer.Count);
+                    int resRead = m_stream.Read(m_packetBuffer.Data, m_packetBuffer.Count, payloadSize + PacketHeader.Size - m_packetBuffer.Count);
                     if (resRead == 0)
                     {
                         CloseStreams();
@@ -165,18 +164,18 @@ namespace Collabo
         public void SendClientType(ClientType t, string clientName)
         {
 
-            byte[] a = System.BitConverter.GetBytes((int)t);
+            byte[] typeBytes = BitConverter.GetBytes((int)t);
 
             // Convert name to UTF8 and pad / clip to size
-            byte[] nameBytes = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.UTF8, System.Text.Encoding.Unicode.GetBytes(clientName));
+            byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(clientName);
             byte[] nameArray = new byte[32];
             for(int i = 0; i < nameBytes.Length && i < 32; ++i)
             {
                 nameArray[i] = nameBytes[i];
             }
-            byte[] x = a.Concat(nameArray).ToArray();
+            byte[] payload = typeBytes.Concat(nameArray).ToArray();
 
-            SendPayload(PacketType.ClientType, x, this.ID);
+            SendPayload(PacketType.ClientType, payload, this.ID);
         }
     }
 }

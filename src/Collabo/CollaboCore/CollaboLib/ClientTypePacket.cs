@@ -15,10 +15,9 @@ namespace Collabo
         {
             return (ClientType)BitConverter.ToInt32(data, PacketHeader.Size);
         }
-        public static void SetClientType(byte[] data, ClientType p)
+        public static void SetClientType(byte[] data, ClientType clientType)
         {
-            int ptype = (int)p;
-            BitConverter.TryWriteBytes(new Span<byte>(data, PacketHeader.Size, 4), ptype);
+            BitConverter.TryWriteBytes(new Span<byte>(data, PacketHeader.Size, 4), (int)clientType);
         }
 
         public static string GetClientName(byte[] data)

@@ -93,13 +93,13 @@ namespace Collabo
                     int payloadLength;
                     lock (m_objectLock)
                     {
-                        int a = reader.Read(data, 0, PacketHeader.Size);
-                        if (a < PacketHeader.Size)
+                        int read = reader.Read(data, 0, PacketHeader.Size);
+                        if (read < PacketHeader.Size)
                             break;
 
                         payloadLength = PacketHeader.GetPayloadSize(data);
-                        a = reader.Read(data, PacketHeader.Size, payloadLength);
-                        if (a < payloadLength)
+                        read = reader.Read(data, PacketHeader.Size, payloadLength);
+                        if (read < payloadLength)
                             break;
                     }
 
@@ -291,7 +291,7 @@ namespace Collabo
             {
                 foreach (var c in m_clients)
                 {
-                    if (!(c == caller) && c.Type == ClientType.Hook)
+                    if (c != caller && c.Type == ClientType.Hook)
                     {
                         c.CloseStreams();
                     }

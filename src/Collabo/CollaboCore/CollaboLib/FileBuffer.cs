@@ -71,8 +71,8 @@ namespace Collabo
 
         private static string GetDefaultPath(int port, string clientName)
         {
-            char a = Path.DirectorySeparatorChar;
-            return string.Concat(Path.GetTempPath(), clientName, a, "session_", port, ".bin");
+            char separator = Path.DirectorySeparatorChar;
+            return string.Concat(Path.GetTempPath(), clientName, separator, "session_", port, ".bin");
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Collabo
 
             if(diff.TotalSeconds > 1.0)
             {
-                m_lastBytesPerSecond = (int)((double)m_currentBytesTransfered / diff.TotalSeconds);
+                m_lastBytesPerSecond = (int)(m_currentBytesTransfered / diff.TotalSeconds);
                 m_currentBytesTransfered = 0;
                 m_startTime = current;
                 NewValues = true;
@@ -50,9 +50,9 @@ namespace Collabo
             {
                 if(bits > 1000000)
                 {
-                    return string.Format("{0:0.00} MBit/s", (double)((double)bits / 1000000.0));
+                    return string.Format("{0:0.00} MBit/s", bits / 1000000.0);
                 }
-                return string.Format("{0:0.00} KBit/s", (double)((double)bits / 1000.0));
+                return string.Format("{0:0.00} KBit/s", bits / 1000.0);
             }
 
             return string.Format("{0} Bits/s", bits);
