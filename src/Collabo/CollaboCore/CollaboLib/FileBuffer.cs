@@ -71,8 +71,7 @@ namespace Collabo
 
         private static string GetDefaultPath(int port, string clientName)
         {
-            char separator = Path.DirectorySeparatorChar;
-            return string.Concat(Path.GetTempPath(), clientName, separator, "session_", port, ".bin");
+            return string.Concat(Path.GetTempPath(), clientName, Path.DirectorySeparatorChar, "session_", port, ".bin");
         }
     }
 }
